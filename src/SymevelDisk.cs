@@ -25,6 +25,9 @@ namespace BrisaVo
     public class MainForm : Form
     {
         private static readonly string[] Letters = new string[] { "G", "E", "H", "N" };
+        // Адреса файловых серверов: по умолчанию офисные, переменными BRISAVO_SERVER1/2 — другие
+        static string Server1 = Environment.GetEnvironmentVariable("BRISAVO_SERVER1") ?? "192.168.1.50";
+        static string Server2 = Environment.GetEnvironmentVariable("BRISAVO_SERVER2") ?? "192.168.1.51";
 
         // --- UI ---
         Label lblWho, lblStatus, lblResult, lblUser, lblPass;
@@ -130,7 +133,7 @@ namespace BrisaVo
         /// <summary>
         /// "G" maps to .50 and every other letter maps to .51.
         /// </summary>
-        static string HostIp(string l) { return l == "G" ? "192.168.1.50" : "192.168.1.51"; }
+        static string HostIp(string l) { return l == "G" ? Server1 : Server2; }
 
         static Button MakeButton(string text, int x, int y, int w, int h, bool primary)
         {
@@ -299,7 +302,7 @@ namespace BrisaVo
         /// <summary>
         /// .51 is tried only if .50 fails, so the worst case is about 6 seconds.
         /// </summary>
-        static bool ServerReachable() { return TcpOk("192.168.1.50") || TcpOk("192.168.1.51"); }
+        static bool ServerReachable() { return TcpOk(Server1) || TcpOk(Server2); }
 
         // Аргумент командной строки в кавычках (кавычки и обратные слеши экранируются)
         static string Arg(string v)
@@ -355,8 +358,8 @@ namespace BrisaVo
         {
             // The IPC$ connection only tests the login. It is deleted right away, whatever the
             // result, so the check leaves no session behind.
-            RunResult rr = RunCapture("net", "use \\\\192.168.1.50\\IPC$ /user:" + Arg(user) + " " + Arg(pass));
-            RunHidden("net", "use \\\\192.168.1.50\\IPC$ /delete /y");
+            RunResult rr = RunCapture("net", "use \\\\" + Server1 + "\\IPC$ /user:" + Arg(user) + " " + Arg(pass));
+            RunHidden("net", "use \\\\" + Server1 + "\\IPC$ /delete /y");
             if (rr.Code == 0) return 0;
             Log("AUTH fail code=" + rr.Code + " out=" + rr.Output.Replace("\r", " ").Replace("\n", " "));
             string o = rr.Output;
@@ -386,8 +389,8 @@ namespace BrisaVo
         void CleanupSessions()
         {
             foreach (string l in Letters) RemoveDrive(l);
-            RunHidden("net", "use \\\\192.168.1.50 /delete /y");
-            RunHidden("net", "use \\\\192.168.1.51 /delete /y");
+            RunHidden("net", "use \\\\" + Server1 + " /delete /y");
+            RunHidden("net", "use \\\\" + Server2 + " /delete /y");
         }
 
         /// <summary>
@@ -460,8 +463,8 @@ namespace BrisaVo
             if (auth == 2) { UiStatus("Не удалось проверить данные — проверьте VPN/связь. Если повторяется — «Диагностика».", Kind.Bad); return; }
 
             // Учётка верна: запоминаем и подключаем
-            StoreCred("192.168.1.50", user, pass);
-            StoreCred("192.168.1.51", user, pass);
+            StoreCred(Server1, user, pass);
+            StoreCred(Server2, user, pass);
             int ok = MapAll();
             // The login is saved even when no drive was mapped, since AuthCheck has already
             // accepted it.
@@ -520,7 +523,7 @@ namespace BrisaVo
             sb.AppendLine("Локальные IP-адреса: " + (ips.Count == 0 ? "—" : string.Join(", ", ips.ToArray())));
             sb.AppendLine("VPN-туннель (10.8.0.x): " + (tun ? "есть" : "нет"));
             sb.AppendLine("Локальная сеть 192.168.1.x: " + (off ? "да" : "нет"));
-            sb.AppendLine("Сервер 192.168.1.50/.51 доступен: " + (srv ? "да" : "НЕТ"));
+            sb.AppendLine("Сервер " + Server1 + " / " + Server2 + " доступен: " + (srv ? "да" : "НЕТ"));
             // The conflict is flagged only when the server is also unreachable. With the server
             // reachable, the same pair of addresses is normal.
             sb.AppendLine("Похоже на конфликт подсетей: " + (tun && off && !srv ? "ВЕРОЯТНО (дом 192.168.1.x = офис 192.168.1.x)" : "нет"));
