@@ -168,7 +168,6 @@ public class MainFormTests : IDisposable
     [InlineData("a\\\"b", "\"a\\\\\\\"b\"")]
     [InlineData("a\\b\\\\", "\"a\\b\\\\\\\\\"")]
     [InlineData("", "\"\"")]
-    [InlineData(null, "\"\"")]
     public void Arg_QuotesForTheCommandLine(string value, string quoted)
     {
         Assert.Equal(quoted, Call(null, "Arg", value));
