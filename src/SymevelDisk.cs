@@ -4,6 +4,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.Generic;
@@ -33,6 +34,7 @@ namespace BrisaVo
         Label lblWho, lblStatus, lblResult, lblUser, lblPass;
         TextBox txtUser; TextBox txtPass; CheckBox chkShowPass;
         Button btnConnect, btnRefresh, btnDisconnect, btnCheck, btnHelp, btnDiag, btnVpn;
+        int busyCount; // сколько фоновых операций ещё идёт (меняется только в UI-потоке)
 
         public MainForm()
         {
@@ -205,7 +207,7 @@ namespace BrisaVo
 
         void RunBg(ThreadStart work)
         {
-            SetBusy(true);
+            busyCount++; SetBusy(true);
             Thread t = new Thread(delegate()
             {
                 try { work(); }
@@ -214,7 +216,9 @@ namespace BrisaVo
                     Log("EXCEPTION " + ex);
                     UiStatus("Ошибка: " + ex.Message + " (нажмите «Диагностика» и отправьте администратору)", Kind.Bad);
                 }
-                finally { Ui(delegate { SetBusy(false); }); }
+                // Buttons come back only when the last running operation ends, so a report taken
+                // during a connect does not unlock them mid-operation.
+                finally { Ui(delegate { if (--busyCount == 0) SetBusy(false); }); }
             });
             t.IsBackground = true;
             t.Start();
@@ -345,10 +349,12 @@ namespace BrisaVo
             RunResult rr = new RunResult();
             using (Process p = Process.Start(psi))
             {
-                string so = p.StandardOutput.ReadToEnd();
-                string se = p.StandardError.ReadToEnd();
-                if (!p.WaitForExit(20000)) { try { p.Kill(); } catch { } rr.Code = -1; rr.Output = so + se; return rr; }
-                rr.Code = p.ExitCode; rr.Output = so + se;
+                // Both streams are read in the background, so a full error stream cannot stall the
+                // command and the 20-second wait applies even when it hangs.
+                Task<string> so = p.StandardOutput.ReadToEndAsync();
+                Task<string> se = p.StandardError.ReadToEndAsync();
+                if (!p.WaitForExit(20000)) { try { p.Kill(); } catch { } rr.Code = -1; rr.Output = (so.Wait(1000) ? so.Result : "") + (se.Wait(1000) ? se.Result : ""); return rr; }
+                rr.Code = p.ExitCode; rr.Output = so.Result + se.Result;
             }
             return rr;
         }
