@@ -517,8 +517,8 @@ namespace BrisaVo
         string DiagReport()
         {
             List<string> ips = LocalIPs();
-            bool tun = ips.Exists(delegate (string x) { return x.StartsWith("10.8.0."); });
-            bool off = ips.Exists(delegate (string x) { return x.StartsWith("192.168.1."); });
+            bool hasTun = ips.Exists(delegate (string x) { return x.StartsWith("10.8.0."); });
+            bool hasOffice = ips.Exists(delegate (string x) { return x.StartsWith("192.168.1."); });
             bool srv = ServerReachable();
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("=== Диагностика «Рабочие диски» ===");
@@ -527,12 +527,12 @@ namespace BrisaVo
             sb.AppendLine("Компьютер / Windows-польз.: " + Environment.MachineName + " / " + Environment.UserName);
             sb.AppendLine("ОС: " + Environment.OSVersion);
             sb.AppendLine("Локальные IP-адреса: " + (ips.Count == 0 ? "—" : string.Join(", ", ips.ToArray())));
-            sb.AppendLine("VPN-туннель (10.8.0.x): " + (tun ? "есть" : "нет"));
-            sb.AppendLine("Локальная сеть 192.168.1.x: " + (off ? "да" : "нет"));
+            sb.AppendLine("VPN-туннель (10.8.0.x): " + (hasTun ? "есть" : "нет"));
+            sb.AppendLine("Локальная сеть 192.168.1.x: " + (hasOffice ? "да" : "нет"));
             sb.AppendLine("Сервер " + Server1 + " / " + Server2 + " доступен: " + (srv ? "да" : "НЕТ"));
             // The conflict is flagged only when the server is also unreachable. With the server
             // reachable, the same pair of addresses is normal.
-            sb.AppendLine("Похоже на конфликт подсетей: " + (tun && off && !srv ? "ВЕРОЯТНО (дом 192.168.1.x = офис 192.168.1.x)" : "нет"));
+            sb.AppendLine("Похоже на конфликт подсетей: " + (hasTun && hasOffice && !srv ? "ВЕРОЯТНО (дом 192.168.1.x = офис 192.168.1.x)" : "нет"));
             sb.AppendLine();
             sb.AppendLine("--- последние события ---");
             sb.AppendLine(RecentLog(25));
