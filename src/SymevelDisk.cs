@@ -190,9 +190,9 @@ namespace BrisaVo
         {
             try
             {
-                List<string> lines = new List<string>(File.ReadAllLines(Path.Combine(CfgDir(), "log.txt")));
-                int start = Math.Max(0, lines.Count - n);
-                return string.Join("\r\n", lines.ToArray(), start, lines.Count - start);
+                string[] lines = File.ReadAllLines(Path.Combine(CfgDir(), "log.txt"));
+                int start = Math.Max(0, lines.Length - n);
+                return string.Join("\r\n", lines, start, lines.Length - start);
             }
             catch { return "(журнал пуст)"; }
         }
