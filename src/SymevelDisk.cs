@@ -414,7 +414,7 @@ namespace BrisaVo
                 if (good) { ok++; detail += "   " + l + ":  подключён\r\n"; }
                 else detail += "   " + l + ":  нет доступа — пропущен\r\n";
                 // Each pass shows the running list, so the user sees progress letter by letter.
-                string d2 = detail; Ui(delegate { lblResult.Text = d2; });
+                Ui(delegate { lblResult.Text = detail; });
             }
             return ok;
         }
